@@ -41,7 +41,8 @@ mission.MissionBehaviours.ForEach(behaviour => behaviour.AfterStart());
 mission.MissionBehaviours.ForEach(behaviour => behaviour.OnMissionResultReady(new MissionResult { PlayerVictory = true }));
 
 Console.WriteLine("Main party roster:");
-foreach (ItemObject item in ItemObject.All.Where(x => MobileParty.MainParty.ItemRoster.GetItemNumber(x) > 0))
+foreach (ItemObject item in ItemObject.All)
 {
-    Console.WriteLine($"  {MobileParty.MainParty.ItemRoster.GetItemNumber(item)} x {item.Name}");
+    int count = MobileParty.MainParty.ItemRoster.GetItemNumber(item);
+    if (count > 0) Console.WriteLine($"  {count} x {item.Name}");
 }
