@@ -28,22 +28,24 @@ namespace SpecialLoot
         /// </summary>
         private static bool _defaultItemPoolEnable = SubModule.Config.DefaultItemPool;
         private static bool _customItemPoolEnable = SubModule.Config.CustomItemPool;
+        private bool _isSpecialLootSet;
 
         public override void AfterStart()
         {
-            // The pool and probability are set only for battle or deployment missions; other
-            // missions keep the values from the last battle.
+            // The pool and probability are set only for campaign battle or deployment missions;
+            // other missions keep the values from the last battle but roll no loot.
             if (!IsInBattle()) return;
 
-            if (!IsInArena())
+            if (!IsInArena() && MobileParty.MainParty?.MapEvent != null)
             {
                 SetSpecialLoot();
+                _isSpecialLootSet = true;
             }
         }
 
         public override void OnMissionResultReady(MissionResult missionResult)
         {
-            if (missionResult.PlayerVictory)
+            if (missionResult.PlayerVictory && _isSpecialLootSet)
             {
                 GetSpecialLoot();
             }

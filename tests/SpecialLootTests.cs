@@ -155,9 +155,11 @@ namespace SpecialLoot.Tests
         [Theory]
         [InlineData("town_arena_a", MissionMode.Battle)]
         [InlineData("battle_terrain_a", MissionMode.Conversation)]
-        public void ArenaOrNonBattle_LeavesPoolAndProbabilityUnset(string scene, MissionMode mode)
+        [InlineData("battle_terrain_a", MissionMode.Battle, false)]
+        public void ArenaOrNonBattle_LeavesPoolAndProbabilityUnset(string scene, MissionMode mode, bool campaign = true)
         {
             ItemObject tier5 = Item("tier5", ItemObject.ItemTiers.Tier5);
+            if (!campaign) MobileParty.MainParty = null;
             Battle(victory: false, scene, mode);
             Assert.DoesNotContain(tier5, Pool());
             Assert.Empty(_log.ToString());
