@@ -85,9 +85,9 @@ namespace SpecialLoot
             Random rand = new Random();
             // Next(1, 101) returns 1..100 inclusive, so a probability of 100 always passes and 1
             // passes one roll in a hundred.
-            int rand1 = rand.Next(1, 101);
+            int roll = rand.Next(1, 101);
 
-            if (rand1 <= _probability)
+            if (roll <= _probability)
             {
                 // An empty pool would make Next(0) return 0 and the index below throw, so nothing
                 // is given.
@@ -96,9 +96,9 @@ namespace SpecialLoot
                     return;
                 }
 
-                int pickProbability = rand.Next(_finalItemPool.Count);
+                int pickIndex = rand.Next(_finalItemPool.Count);
 
-                ItemObject pickItem = _finalItemPool[pickProbability];
+                ItemObject pickItem = _finalItemPool[pickIndex];
 
                 TextObject specialLootText = new TextObject("{=special_loot_get_item}You've get a special loot: " + pickItem.Name?.ToString());
 
@@ -152,24 +152,24 @@ namespace SpecialLoot
             // A player strength of 0 makes this infinity or NaN. Infinity takes the 100 branch;
             // NaN fails the comparison and casts to an unspecified int, which the caller's clamp
             // then bounds.
-            float probability = enemy / player;
+            float strengthRatio = enemy / player;
             int result = 1;
-            if (probability >= 100)
+            if (strengthRatio >= 100)
             {
                 result = 100;
             }
 
-            else { result = (int)probability; }
+            else { result = (int)strengthRatio; }
             return result;
         }
 
         private int GetPartyRoguerySkill()
         {
-            Hero heroSkill = MobileParty.GetMainPartySkillCounsellor(DefaultSkills.Roguery);
+            Hero counsellor = MobileParty.GetMainPartySkillCounsellor(DefaultSkills.Roguery);
             int value = 0;
-            if (heroSkill != null)
+            if (counsellor != null)
             {
-                value = heroSkill.GetSkillValue(DefaultSkills.Roguery);
+                value = counsellor.GetSkillValue(DefaultSkills.Roguery);
             }
 
             return value;
