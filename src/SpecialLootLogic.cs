@@ -53,9 +53,8 @@ namespace SpecialLoot
 
         private static bool IsInArena()
         {
-            Mission mission = Mission.Current;
             // Matches by scene name only, so any scene whose name contains "arena" is excluded.
-            if (mission.SceneName.Contains("arena"))
+            if (Mission.Current.SceneName.Contains("arena"))
             {
                 return true;
             }
@@ -269,7 +268,7 @@ namespace SpecialLoot
                 {
                     // The flag is written by reflection, so the custom pool below picks these
                     // items up; a null property would throw on SetValue.
-                    PropertyInfo property = (PropertyInfo)GetInstanceProperty(item, "IsUniqueItem");
+                    PropertyInfo property = GetInstanceProperty(item, "IsUniqueItem");
                     property.SetValue(item, true);
                 }
 
@@ -321,14 +320,12 @@ namespace SpecialLoot
             }
         }
 
-        static object GetInstanceProperty<T>(T instance, string propertyName)
+        static PropertyInfo GetInstanceProperty<T>(T instance, string propertyName)
         {
             // Non-public flags let the setter of IsUniqueItem be found even when it is not public.
             BindingFlags flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
-            PropertyInfo p = typeof(T).GetProperty(propertyName, flags);
-
-            return p;
+            return typeof(T).GetProperty(propertyName, flags);
         }
 
         public bool IsInBattle()
